@@ -518,9 +518,7 @@ namespace M1911Mod
             if (template == null && sor != null && sor.allItemsList != null)
                 foreach (var item in sor.allItemsList.itemsList)
                 {
-                    // Scrap items are skipped only once a template has been found; since the loop
-                    // breaks at that point, scrap is in practice never skipped.
-                    if (item == null || item.spawnPrefab == null || (item.isScrap && template != null)) continue;
+                    if (item == null || item.spawnPrefab == null || item.isScrap) continue;
                     foreach (var r in item.spawnPrefab.GetComponentsInChildren<MeshRenderer>(true))
                         if (Opaque(r.sharedMaterial)) { template = r.sharedMaterial; break; }
                     if (template != null) break;
