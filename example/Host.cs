@@ -4,10 +4,12 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using GameNetcodeStuff;
+using LethalLib.Modules;
 using M1911Mod;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.Audio;
 using UnityEngine.UI;
 
@@ -181,6 +183,42 @@ public sealed class Round : System.IDisposable
         smoke.startSpeed = new ParticleSystem.MinMaxCurve(1.5f);
         smoke.bursts = new[] { new ParticleSystem.Burst { count = new ParticleSystem.MinMaxCurve(6f) } };
         return item;
+    }
+
+    // Buys an item from the shop list into a player's hands (the local player's by default).
+    public GrabbableObject Buy(string itemName, PlayerControllerB player = null, int slot = 0)
+    {
+        var entry = Items.shopItems.Find(s => s.item.itemName == itemName);
+        var go = Object.Instantiate(entry.item.spawnPrefab);
+        _made.Add(go);
+        go.GetComponent<NetworkObject>().Spawn();
+        var item = go.GetComponent<GrabbableObject>();
+        (player ?? Player).GrabItem(item, slot);
+        return item;
+    }
+
+    // A monster of the facility: its AI on the enemy layer, hit through its collision trigger.
+    public EnemyAI AddMonster(string enemyName, Vector3 at, int health, bool outside = false)
+    {
+        var go = Make(enemyName);
+        go.layer = 19;
+        go.transform.position = at;
+        go.AddComponent<NetworkObject>().Spawn();
+        var ai = go.AddComponent<EnemyAI>();
+        ai.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+        ai.enemyType.enemyName = enemyName;
+        ai.enemyHP = health;
+        ai.isOutside = outside;
+        ai.agent = go.AddComponent<NavMeshAgent>();
+        var hitbox = Child(go.transform, "Collision");
+        hitbox.layer = 19;
+        var box = hitbox.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.center = new Vector3(0f, 1f, 0f);
+        box.size = new Vector3(1f, 2f, 1f);
+        hitbox.AddComponent<EnemyAICollisionDetect>().mainScript = ai;
+        Rounds.SpawnedEnemies.Add(ai);
+        return ai;
     }
 
     public GameObject Make(string name, bool active = true)

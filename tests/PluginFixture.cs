@@ -27,3 +27,12 @@ public sealed class PluginFixture : IDisposable
 
 [CollectionDefinition("Plugin", DisableParallelization = true)]
 public sealed class PluginCollection : ICollectionFixture<PluginFixture> { }
+
+// A setting changed for one test: Dispose puts the old value back.
+public sealed class Setting<T> : IDisposable
+{
+    readonly BepInEx.Configuration.ConfigEntry<T> _entry;
+    readonly T _old;
+    public Setting(BepInEx.Configuration.ConfigEntry<T> entry, T value) { _entry = entry; _old = entry.Value; entry.Value = value; }
+    public void Dispose() => _entry.Value = _old;
+}
