@@ -222,7 +222,8 @@ public class RoundManager : NetworkBehaviour
 
     void Awake() { Instance = this; }
 
-    // Spawns minScrap..maxScrap items from the level's scrap, picked by rarity, each with a value.
+    // Spawns minScrap..maxScrap items from the level's scrap into the level (under this object),
+    // picked by rarity, each with a value.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnScrapInLevel()
     {
@@ -234,8 +235,7 @@ public class RoundManager : NetworkBehaviour
         {
             int roll = Random.Range(0, total);
             var pick = pool.First(s => (roll -= s.rarity) < 0).spawnableItem;
-            var go = Instantiate(pick.spawnPrefab);
-            go.transform.position = transform.position;
+            var go = Instantiate(pick.spawnPrefab, transform, false);
             go.GetComponent<NetworkObject>()?.Spawn();
             go.GetComponent<GrabbableObject>().SetScrapValue(Random.Range(pick.minValue, pick.maxValue));
         }
