@@ -17,8 +17,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -103,7 +102,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-        public T DefaultValue { get; internal set; }
         public T Value
         {
             get => _value;
@@ -140,7 +138,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue, File = this };
+            var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, File = this };
             e.Text = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
             if (_read.TryGetValue((section, key), out var text))
                 try { e.Text = text; } catch (FormatException) { }

@@ -7,14 +7,14 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
     using Unity.Collections;
 
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Unreliable, Reliable, ReliableSequenced }
 
     public class NetworkManager : MonoBehaviour
     {

@@ -35,7 +35,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object o) => ReferenceEquals(this, o);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static void Destroy(Object o)
         {
@@ -134,7 +133,6 @@ namespace UnityEngine
             foreach (var c in _components) if (c is T t) return t;
             return default;
         }
-        public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -174,7 +172,6 @@ namespace UnityEngine
             var g = new GameObject(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags, _activeSelf = false };
             map[src] = g;
             map[src.transform] = g.transform;
-            if (src.transform is RectTransform) throw new NotSupportedException("RectTransform trees are not instantiated here.");
             g.transform.localPosition = src.transform.localPosition;
             g.transform.localRotation = src.transform.localRotation;
             g.transform.localScale = src.transform.localScale;
@@ -225,7 +222,6 @@ namespace UnityEngine
         internal bool _enabled = true;
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag => _gameObject.tag;
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
