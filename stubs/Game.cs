@@ -162,13 +162,10 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void DoAIInterval() { }
 
+    // The base part of a hit (in the game, its sound): each monster's own HitEnemy calls it first and
+    // only then takes the damage, as MonsterAI does.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        if (isEnemyDead) return;
-        enemyHP -= force;
-        if (enemyHP <= 0) KillEnemy();
-    }
+    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void KillEnemy(bool destroy = false)
@@ -179,6 +176,19 @@ public class EnemyAI : NetworkBehaviour
 
     // There are no clients to sync to in the stand-in.
     public void SyncPositionToClients() { }
+}
+
+// A monster as the game's are written: the base HitEnemy first, then force comes off enemyHP and it
+// is killed at 0.
+public class MonsterAI : EnemyAI
+{
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        if (isEnemyDead) return;
+        enemyHP -= force;
+        if (enemyHP <= 0) KillEnemy();
+    }
 }
 
 public class EnemyAICollisionDetect : MonoBehaviour, IHittable
