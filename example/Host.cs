@@ -204,7 +204,7 @@ public sealed class Round : System.IDisposable
         go.layer = 19;
         go.transform.position = at;
         go.AddComponent<NetworkObject>().Spawn();
-        var ai = go.AddComponent<MonsterAI>();
+        var ai = go.AddComponent<EnemyAI>();
         ai.enemyType = ScriptableObject.CreateInstance<EnemyType>();
         ai.enemyType.enemyName = enemyName;
         ai.enemyHP = health;

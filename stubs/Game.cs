@@ -157,15 +157,26 @@ public class EnemyAI : NetworkBehaviour
     public virtual void Update()
     {
         if (isEnemyDead) return;
+        if (KilledAtZero()) return;
         DoAIInterval();
     }
 
     public virtual void DoAIInterval() { }
 
-    // The base part of a hit (in the game, its sound): each monster's own HitEnemy calls it first and
-    // only then takes the damage, as MonsterAI does.
+    // A hit takes force off enemyHP; the monster dies at 0 once the hit is done (right after it when
+    // it came through its collision trigger, else at its next Update), so the hit is counted first.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
+    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        if (!isEnemyDead) enemyHP -= force;
+    }
+
+    internal bool KilledAtZero()
+    {
+        if (isEnemyDead || enemyHP > 0) return false;
+        KillEnemy();
+        return true;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void KillEnemy(bool destroy = false)
@@ -178,19 +189,6 @@ public class EnemyAI : NetworkBehaviour
     public void SyncPositionToClients() { }
 }
 
-// A monster as the game's are written: the base HitEnemy first, then force comes off enemyHP and it
-// is killed at 0.
-public class MonsterAI : EnemyAI
-{
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        if (isEnemyDead) return;
-        enemyHP -= force;
-        if (enemyHP <= 0) KillEnemy();
-    }
-}
-
 public class EnemyAICollisionDetect : MonoBehaviour, IHittable
 {
     public EnemyAI mainScript;
@@ -198,6 +196,7 @@ public class EnemyAICollisionDetect : MonoBehaviour, IHittable
     bool IHittable.Hit(int force, Vector3 hitDirection, PlayerControllerB playerWhoHit, bool playHitSFX, int hitID)
     {
         mainScript.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        mainScript.KilledAtZero();
         return true;
     }
 }

@@ -23,6 +23,10 @@ public class HudTests
         return (round, gun);
     }
 
+    // A hit as weapons land it, through the monster's collision trigger.
+    static void Hit(EnemyAI monster, int force, GameNetcodeStuff.PlayerControllerB by) =>
+        ((IHittable)monster.GetComponentInChildren<EnemyAICollisionDetect>()).Hit(force, Vector3.forward, by, true);
+
     static string[] Texts() => GUI.Drawn.Where(d => d.text != null).Select(d => d.text).Distinct().ToArray();
     static GUIDrawing Label(string text) => GUI.Drawn.Single(d => d.text == text);
     static bool Tint(Color c, float r, float g, float b) => Math.Abs(c.r - r) + Math.Abs(c.g - g) + Math.Abs(c.b - b) < 0.01f;
@@ -94,7 +98,7 @@ public class HudTests
         var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 20);
         int ticks = Ticks().Count;
 
-        monster.HitEnemy(2, round.Player);
+        Hit(monster, 2, round.Player);
         Engine.Frame();
         Assert.True(Tint(Label("2").color, 1f, 1f, 1f));
         using (new Setting<int>(Plugin.MultMin, 4)) gun.ItemActivate(true, true);
@@ -102,11 +106,11 @@ public class HudTests
         Assert.True(Tint(Label("4").color, 1f, 0.82f, 0.2f));
 
         Engine.Frame(60);
-        monster.HitEnemy(3, mate);
+        Hit(monster, 3, mate);
         var hit = Sent(round, "SKG_Hit").Single();
         Assert.Equal(1UL, hit.ClientId);
         Assert.Equal(new byte[] { 5, 0, 0, 0, 0, 3, 0, 0, 0 }, hit.Bytes);
-        monster.HitEnemy(30, round.Player);
+        Hit(monster, 30, round.Player);
         Engine.Frame();
         Assert.Equal(4, GUI.Drawn.Count(d => d.text == null && Tint(d.color, 1f, 0.2f, 0.15f)));
         Assert.DoesNotContain("30", Texts());
@@ -121,7 +125,7 @@ public class HudTests
         using var round = r;
         using var life = new Setting<float>(CombatStats.KillFeedSeconds, 2f);
         var mate = round.AddPlayer(1, "Mate", new Vector3(3f, 0f, 0f));
-        round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3).HitEnemy(3, round.Player);
+        Hit(round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3), 3, round.Player);
         Engine.Frame();
         Assert.Contains(Line, Feed().Single());
         var kill = Sent(round, "SKG_Kill").Single();
@@ -148,9 +152,9 @@ public class HudTests
         using var round = r;
         var mate = round.AddPlayer(1, "Mate", new Vector3(3f, 0f, 0f));
         var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 10);
-        monster.HitEnemy(2, mate);
-        monster.HitEnemy(3, round.Player);
-        monster.HitEnemy(5, round.Player);
+        Hit(monster, 2, mate);
+        Hit(monster, 3, round.Player);
+        Hit(monster, 5, round.Player);
         round.Network.CustomMessagingManager.Deliver("SKG_Crit", 1, new byte[] { 1, 0, 0, 0, 1 });
         const string me = "1. Employee<pos=50%>8<pos=63%>1<pos=76%>0<pos=89%>2", them = "2. Mate<pos=50%>2<pos=63%>0<pos=76%>1<pos=89%>1";
         string board = Board();
@@ -159,7 +163,7 @@ public class HudTests
         var score = Sent(round, "SKG_Score").Single();
         Assert.Equal(1UL, score.ClientId);
 
-        round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 10).HitEnemy(1, mate);
+        Hit(round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 10), 1, mate);
         Engine.Frame(50);
         Assert.Single(Sent(round, "SKG_Score"));
         Engine.Frame(15);
@@ -187,9 +191,9 @@ public class HudTests
         int ticks = Ticks().Count;
         var corpse = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3);
         corpse.isEnemyDead = true;
-        corpse.HitEnemy(3, round.Player);
+        Hit(corpse, 3, round.Player);
         var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3);
-        monster.HitEnemy(0, round.Player);
+        Hit(monster, 0, round.Player);
         monster.KillEnemy();
         Assert.Contains("1. Employee<pos=50%>0<pos=63%>0<pos=76%>0<pos=89%>0", Board());
         Assert.Equal(ticks, Ticks().Count);
@@ -202,7 +206,7 @@ public class HudTests
         var (r, _) = Day();
         using var round = r;
         var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3);
-        monster.HitEnemy(1, round.Player);
+        Hit(monster, 1, round.Player);
         Engine.Frame(720);
         monster.KillEnemy();
         Assert.Contains("1. Employee<pos=50%>1<pos=63%>0<pos=76%>0<pos=89%>1", Board());
@@ -225,7 +229,7 @@ public class HudTests
         var (r, _) = Day();
         using var round = r;
         var mate = round.AddPlayer(1, "<b>Mate</b>", new Vector3(3f, 0f, 0f));
-        round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3).HitEnemy(3, mate);
+        Hit(round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 3), 3, mate);
         string board = Board();
         Assert.Contains("<color=#FFC752>bMate/b</color> ", Feed().Single());
         Assert.Contains("1. bMate/b<pos=50%>3<pos=63%>1", board);
