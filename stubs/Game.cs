@@ -82,7 +82,6 @@ public class GrabbableObject : NetworkBehaviour
     public MeshRenderer mainObjectRenderer;
     public PlayerControllerB playerHeldBy;
     public Transform parentObject;
-    public int scrapValue;
 
     public virtual void Start() { }
     public virtual void Update() { }
@@ -118,8 +117,9 @@ public class GrabbableObject : NetworkBehaviour
     public virtual int GetItemDataToSave() => 0;
     public virtual void LoadItemSaveData(int saveData) { }
 
+    // Nothing in the stand-in sells scrap, so the value is not kept.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetScrapValue(int setValueTo) { scrapValue = setValueTo; }
+    public void SetScrapValue(int setValueTo) { }
 }
 
 public class GunAmmo : GrabbableObject

@@ -144,7 +144,7 @@ namespace UnityEngine.InputSystem
     public sealed class Keyboard
     {
         readonly Dictionary<Key, KeyControl> _keys = new Dictionary<Key, KeyControl>();
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         public KeyControl this[Key key] => _keys.TryGetValue(key, out var k) ? k : _keys[key] = new KeyControl();
     }
 }
