@@ -70,7 +70,7 @@ public sealed class Round : System.IDisposable
     }
 
     // A player in the next seat: body collider on the player layer, camera at eye height with the
-    // first-person item holder, and a hand for the item holder others see.
+    // first-person item holder and arms rig, and a hand for the item holder others see.
     public PlayerControllerB AddPlayer(ulong clientId, string name, Vector3 at)
     {
         var body = Make("Player" + Players.Count);
@@ -96,8 +96,19 @@ public sealed class Round : System.IDisposable
         p.gameplayCamera = cam.AddComponent<Camera>();
         p.localItemHolder = Child(cam.transform, "LocalItemHolder").transform;
         p.localItemHolder.localPosition = new Vector3(0.2f, -0.2f, 0.4f);
-        p.serverItemHolder = Child(body.transform, "ServerItemHolder").transform;
-        p.serverItemHolder.localPosition = new Vector3(0.25f, 1.2f, 0.4f);
+        // The arms under a metarig on the camera: shoulders 0.2 m to each side of and 0.25 m below
+        // the eyes, 0.3 m bones pointing forward, and the five two-bone fingers of the right hand.
+        p.playerModelArmsMetarig = Child(cam.transform, "metarig").transform;
+        foreach (var side in new[] { "R", "L" })
+        {
+            var upper = Bone(p.playerModelArmsMetarig, "arm." + side + "_upper", new Vector3(side == "R" ? 0.2f : -0.2f, -0.25f, 0f));
+            upper.localRotation = Quaternion.Euler(90f, 0f, 0f);
+            Bone(Bone(upper, "arm." + side + "_lower", Vector3.up * 0.3f), "hand." + side, Vector3.up * 0.3f);
+        }
+        var fingers = p.playerModelArmsMetarig.Find("arm.R_upper/arm.R_lower/hand.R");
+        for (int f = 1; f <= 5; f++)
+            Bone(Bone(fingers, "finger" + f + ".R", new Vector3(0.04f - 0.016f * f, f == 1 ? 0.03f : 0.09f, 0f)), "finger" + f + ".R.001", Vector3.up * 0.04f);
+        p.serverItemHolder = Child(Bone(body.transform, "hand.R", new Vector3(0.25f, 1.2f, 0.4f)), "ServerItemHolder").transform;
         if (!Network.ConnectedClientsIds.Contains(clientId)) Network.ConnectedClientsIds.Add(clientId);
         Players.Add(p);
         if (Start != null) Seat(p);
@@ -234,6 +245,13 @@ public sealed class Round : System.IDisposable
         var go = new GameObject(name);
         go.transform.SetParent(parent, false);
         return go;
+    }
+
+    static Transform Bone(Transform parent, string name, Vector3 at)
+    {
+        var t = Child(parent, name).transform;
+        t.localPosition = at;
+        return t;
     }
 
     public void Dispose()

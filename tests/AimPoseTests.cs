@@ -19,31 +19,6 @@ public class AimPoseTests : IDisposable
 
     static float Blend => (float)typeof(AimPose).GetField("_blend", HarmonyLib.AccessTools.all).GetValue(null);
 
-    // Arms as FindArms looks them up, under a metarig on the camera: shoulders 0.2 m to each side
-    // of and 0.25 m below the eyes, 0.3 m bones pointing forward, an index finger on the right hand.
-    static Transform Rig(PlayerControllerB p)
-    {
-        var rig = Bone(p.gameplayCamera.transform, "metarig", Vector3.zero);
-        p.playerModelArmsMetarig = rig;
-        foreach (var side in new[] { "R", "L" })
-        {
-            var upper = Bone(rig, "arm." + side + "_upper", new Vector3(side == "R" ? 0.2f : -0.2f, -0.25f, 0f));
-            upper.localRotation = Quaternion.Euler(90f, 0f, 0f);
-            Bone(Bone(upper, "arm." + side + "_lower", Vector3.up * 0.3f), "hand." + side, Vector3.up * 0.3f);
-        }
-        var finger = Bone(rig.Find("arm.R_upper/arm.R_lower/hand.R"), "finger2.R", new Vector3(0.02f, 0.09f, 0f));
-        Bone(Bone(finger, "finger2.R.001", Vector3.up * 0.04f), "finger2.R.002", Vector3.up * 0.03f);
-        return rig;
-    }
-
-    static Transform Bone(Transform parent, string name, Vector3 at)
-    {
-        var t = new GameObject(name).transform;
-        t.SetParent(parent, false);
-        t.localPosition = at;
-        return t;
-    }
-
     static Transform Hand(PlayerControllerB p, string side) =>
         p.playerModelArmsMetarig.Find("arm." + side + "_upper/arm." + side + "_lower/hand." + side);
 
@@ -59,12 +34,12 @@ public class AimPoseTests : IDisposable
         Assert.InRange(Vector3.Dot(gun.transform.up, aim * Vector3.up), 0.999f, 1.001f);
     }
 
-    // The local player with arms; frames with no gun ease out a blend left by another test.
+    // The host's local player, who carries the arms rig; frames with no gun ease out a blend left
+    // by another test.
     M1911Item Rigged()
     {
         _round = new Round();
         _round.Wake(_round.VanillaItems());
-        Rig(_round.Player);
         Engine.Frame(15);
         return (M1911Item)_round.Buy("M1911");
     }
@@ -130,8 +105,7 @@ public class AimPoseTests : IDisposable
 
         // The second player's server item holder sits in their hand, as in the game's model.
         var mate = _round.AddPlayer(1, "Mate", new Vector3(2f, 0f, 0f));
-        var hand = Bone(mate.transform, "hand.R", new Vector3(0.25f, 1.2f, 0.35f));
-        mate.serverItemHolder.SetParent(hand, true);
+        var hand = mate.serverItemHolder.parent;
         mate.gameplayCamera.transform.localRotation = Quaternion.Euler(20f, 0f, 0f);
         var theirs = (M1911Item)_round.Buy("M1911", mate);
         Engine.Frame(2);
@@ -150,7 +124,6 @@ public class AimPoseTests : IDisposable
     {
         var gun = Rigged();
         var mate = _round.AddPlayer(1, "Mate", new Vector3(2f, 0f, 0f));
-        Rig(mate);
         // Held as if in first person: only the local-player rule keeps this controller unposed.
         _round.Buy("M1911", mate).parentObject = mate.localItemHolder;
         var mine = Hand(_round.Player, "R").position;
