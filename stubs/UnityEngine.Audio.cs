@@ -1,6 +1,7 @@
 // Stand-in for Unity's audio and web request modules (UnityEngine.AudioModule,
 // UnityWebRequestAudioModule); not the real engine. Nothing is heard: one-shots are recorded, and a
-// request for an audio file reads the file (a WAV gives a clip of its real length).
+// request for an audio file reads the file: a WAV gives a clip of its real length from its header,
+// an OGG Vorbis file through NVorbis and an MP3 through NLayer; a file none can read is an error.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -76,11 +77,34 @@ namespace UnityEngine.Networking
             if (!File.Exists(path)) { result = Result.ConnectionError; error = "Cannot connect to destination host"; }
             else if (downloadHandler is DownloadHandlerAudioClip h)
             {
-                h.clip = audioType == AudioType.WAV ? Wav(File.ReadAllBytes(path), Path.GetFileNameWithoutExtension(path)) : null;
+                h.clip = Decode(path, audioType);
                 if (h.clip != null) result = Result.Success;
                 else { result = Result.DataProcessingError; error = "Cannot decode the audio in " + path; }
             }
             return new UnityWebRequestAsyncOperation { isDone = true };
+        }
+
+        // The clip the file holds as the asked type, null when it can't be read as that.
+        static AudioClip Decode(string path, AudioType type)
+        {
+            string name = Path.GetFileNameWithoutExtension(path);
+            try
+            {
+                switch (type)
+                {
+                    case AudioType.WAV: return Wav(File.ReadAllBytes(path), name);
+                    case AudioType.OGGVORBIS:
+                        using (var ogg = new NVorbis.VorbisReader(path))
+                            return AudioClip.Create(name, (int)ogg.TotalSamples, ogg.Channels, ogg.SampleRate, false);
+                    case AudioType.MPEG:
+                        using (var mp3 = new NLayer.MpegFile(path))
+                            return mp3.SampleRate > 0 && mp3.Channels > 0
+                                ? AudioClip.Create(name, (int)Math.Round(mp3.Duration.TotalSeconds * mp3.SampleRate), mp3.Channels, mp3.SampleRate, false)
+                                : null;
+                }
+            }
+            catch (Exception) { }
+            return null;
         }
 
         // A RIFF/WAVE file: the format and data chunks give the clip's length; null when it is not one.
