@@ -22,7 +22,7 @@ var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 20);
 var gun = round.Buy("M1911");
 Engine.Frame();
 int logged = ManualLogSource.Lines.Count;
-gun.ItemActivate(true, true);
+gun.UseItemOnClient(true);
 Engine.Frame(10);
 
 Console.WriteLine("After the shot: monster health " + monster.enemyHP + " of 20, noises "

@@ -141,7 +141,7 @@ namespace BepInEx.Configuration
             var e = new ConfigEntry<T> { Section = section, Key = key, Description = description, File = this };
             e.Text = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
             if (_read.TryGetValue((section, key), out var text))
-                try { e.Text = text; } catch (FormatException) { }
+                try { e.Text = text; } catch (Exception) { }
             _entries.Add(e);
             Save();
             return e;

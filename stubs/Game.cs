@@ -94,6 +94,17 @@ public class GrabbableObject : NetworkBehaviour
         transform.position = parentObject.position + parentObject.rotation * itemProperties.positionOffset;
     }
 
+    float _usableAt;
+
+    // A pull of the trigger on the holder's client: nothing while the use cooldown runs, else the
+    // cooldown starts and the item is used.
+    public void UseItemOnClient(bool buttonDown = true)
+    {
+        if (Time.time < _usableAt) return;
+        _usableAt = Time.time + useCooldown;
+        ItemActivate(true, buttonDown);
+    }
+
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     public virtual void ItemInteractLeftRight(bool right) { }
 

@@ -23,8 +23,9 @@ public class GunTests
     {
         var (r, gun) = Armed();
         using var round = r;
+        using var jams = new Setting<float>(Plugin.JamChance, 0f);
         var monster = round.AddMonster("Thumper", new Vector3(0f, 0f, 5f), 20);
-        gun.ItemActivate(true, true);
+        gun.UseItemOnClient();
 
         Assert.Equal(7, gun.ammo);
         Assert.InRange(20 - monster.enemyHP, 1, 4);
@@ -34,6 +35,14 @@ public class GunTests
         Assert.True(Named(gun, "M1911_Flash").enabled);
         Assert.True(gun.GetComponentInChildren<ParticleSystem>(true).isPlaying);
         Assert.Equal(Time.time, gun.KickTime);
+
+        // Fire Delay (0.16 s): a pull 0.1 s after the shot does nothing, one 0.2 s after it fires.
+        Engine.Frame(1, 0.1f);
+        gun.UseItemOnClient();
+        Assert.Equal(7, gun.ammo);
+        Engine.Frame(1, 0.1f);
+        gun.UseItemOnClient();
+        Assert.Equal(6, gun.ammo);
     }
 
     [Fact]
