@@ -89,8 +89,8 @@ internal static class AimPose
         // _blend, so the pose fades instead of popping when the gun is drawn or stowed.
         _blend = Mathf.MoveTowards(_blend, want ? 1f : 0f, Time.deltaTime * 5f);
         // The blend is updated before this return, so it keeps easing toward 0 on frames where the
-        // pose is not wanted.
-        if (_blend <= 0f || gun == null || !want) return;
+        // pose is not wanted, and the pose is still applied at that blend while the gun can be placed.
+        if (_blend <= 0f || gun == null || gun.parentObject != __instance.localItemHolder || __instance.gameplayCamera == null) return;
 
         // Bones are looked up again only when the local player object changes; a failed lookup
         // leaves _right null and the pose stays off.
@@ -169,7 +169,7 @@ internal static class AimPose
             stow = S01(k, 0f, 0.12f) * (1f - S01(k, 0.84f, 1f));
             float pNut = Bump(k, 0.54f, 0.62f), pSeat = Bump(k, 0.88f, 0.95f);
             float pChamb = Bump(k, 0.08f, 0.19f);
-            float pDrop = k >= 0.7f && k < 0.88f ? S01(k, 0.7f, 0.84f) : 0f;
+            float pDrop = S01(k, 0.7f, 0.84f) * (1f - S01(k, 0.88f, 0.95f));
             pSeat *= 1.6f;
             orient *= Quaternion.Euler(-8f * stow - 5f * pNut - 6f * pSeat + 9f * pChamb - 5f * pDrop,
                                        -14f * stow + 8f * pDrop,
